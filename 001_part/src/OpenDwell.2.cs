@@ -65,7 +65,9 @@ class DwellClicker : Form {
         }
         bool owner;
         // Per-user name: each signed-in user gets a separate instance.
-        string mutexName="Local\\OpenDwell.User."+WindowsIdentity.GetCurrent().User.Value;
+        // Mono has no SID for the current user; the user name keeps the name per user there.
+        string user; try { user=WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { user=Environment.UserName; }
+        string mutexName="Local\\OpenDwell.User."+user;
         System.Threading.Mutex mutex;
         try { mutex=new System.Threading.Mutex(true, mutexName, out owner); }
         catch (UnauthorizedAccessException) {

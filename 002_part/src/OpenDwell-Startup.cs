@@ -153,7 +153,11 @@ internal class StartupLauncher
   {
     // The name is per session and per user SID, so another user's running copy never blocks this
     // launcher.
-    string mutexName = "Local\\OpenDwell.User." + WindowsIdentity.GetCurrent().User.Value;
+    // Mono has no SID for the current user; the user name keeps the name per user there.
+    string user;
+    try { user = WindowsIdentity.GetCurrent().User.Value; }
+    catch (NotImplementedException) { user = Environment.UserName; }
+    string mutexName = "Local\\OpenDwell.User." + user;
     try
     {
       // Synchronize is the least right needed to prove the mutex exists. The handle is disposed at
