@@ -215,7 +215,7 @@ static int query_pointer(int *x, int *y, unsigned int *mask) {
 short GetAsyncKeyState(int key) {
     int x, y;
     unsigned int mask;
-    unsigned int button = key == 1 ? Button1Mask : key == 2 ? Button3Mask : key == 4 ? Button2Mask : 0;
+    unsigned int button = key == 1 ? Button1Mask : key == 2 ? Button3Mask : 0; /* VK_LBUTTON, VK_RBUTTON */
     return button && query_pointer(&x, &y, &mask) && (mask & button) ? (short)0x8000 : 0;
 }
 
@@ -229,7 +229,7 @@ HWND WindowFromPhysicalPoint(POINT point) { return WindowFromPoint(point); }
 
 HWND GetAncestor(HWND window, UINT flags) {
     if (!window || !display()) return 0;
-    return flags == 2 ? root_handle((Window)window) : (HWND)parent_of((Window)window); /* GA_ROOT */
+    return flags == 2 ? root_handle((Window)window) : 0; /* GA_ROOT */
 }
 
 HWND GetForegroundWindow(void) {
@@ -328,7 +328,7 @@ HWND FindWindow(const uint16_t *class_name, const uint16_t *title) {
 BOOL SetWindowPos(HWND window, HWND after, int x, int y, int width, int height, UINT flags) {
     Window outer;
     if (!window || !display() || (outer = child_of_root((Window)window)) == None) return 0;
-    if (after == -1 || after == 0) XRaiseWindow(dpy, outer); /* HWND_TOPMOST, HWND_TOP */
+    if (after == -1) XRaiseWindow(dpy, outer); /* HWND_TOPMOST */
     XFlush(dpy);
     return 1;
 }

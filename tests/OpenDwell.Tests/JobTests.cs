@@ -166,6 +166,22 @@ public class JobTests
     }
 
     [Fact]
+    public void The_grip_drags_the_toolbar_and_it_docks_to_the_near_edge()
+    {
+        using (var session = new Session())
+        {
+            session.Start("mono", "OpenDwell.exe");
+            // The grip is the toolbar's top 18 pixels.
+            string toolbar = Session.Window("^Open Dwell ");
+            string position = Path.Combine(session.DataHome, "OpenDwell.position");
+            Session.Tool("xdotool", "mousemove --window " + toolbar + " 32 9 sleep 0.3 mousedown 1 sleep 0.2 mousemove_relative -- -40 -60 sleep 0.2 mousemove 300 12 sleep 0.3 mouseup 1");
+            Assert.True(Session.Eventually(() => File.Exists(position) && File.ReadAllLines(position).Length == 4, 5000));
+            string[] saved = File.ReadAllLines(position);
+            Assert.Equal(new[] { "0", "Horizontal", "Top" }, saved.Skip(1));
+        }
+    }
+
+    [Fact]
     public void The_cursor_watchdog_waits_for_its_toolbar_to_end()
     {
         using (var session = new Session())
