@@ -25,7 +25,7 @@ sealed class SystemCursorRing:IDisposable
  [DllImport("user32.dll",SetLastError=true)]
  static extern bool SystemParametersInfo(uint action,uint parameter,IntPtr value,uint update);
  bool replaced,yielded,disposed;Process watchdog;
- int shownStep,shownRadius,shownDelay;Color shownColor;bool shownOsk;
+ int shownStep,shownRadius;Color shownColor;bool shownOsk;
  /// <summary>
  /// Runs only as "--cursor-watchdog PID": waits for that process to end, then puts the user's
  /// pointers back. Every other argument list returns false at once.
@@ -130,7 +130,7 @@ sealed class SystemCursorRing:IDisposable
  public bool Show(int percent,Color color,int radius,bool osk,int delayMs)
  {
   if(disposed||yielded||!OpenDwellRuntime.NativeCursorEnabled)return false;
-  int step=StepPercent(percent,delayMs);shownDelay=delayMs;
+  int step=StepPercent(percent,delayMs);
   if(replaced&&step==shownStep&&color==shownColor&&radius==shownRadius&&osk==shownOsk)return true;
   if(!WatchdogStarted())return false;
   Point hotspot;byte[] resource;
@@ -152,7 +152,8 @@ sealed class SystemCursorRing:IDisposable
  public void YieldToOverlay(){PutBack();yielded=true;}
  public void ClearProgress()
  {
-  if(replaced)Show(0,shownColor,shownRadius,shownOsk,shownDelay);
+  // At 0 % the dwell time cannot change the step.
+  if(replaced)Show(0,shownColor,shownRadius,shownOsk,0);
  }
  public void Dispose()
  {
