@@ -17,6 +17,7 @@
 #include <X11/Xcursor/Xcursor.h>
 #include <dlfcn.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <string.h>
 #include <unistd.h>
 
@@ -75,17 +76,23 @@ static int has_wm_state(Window w) {
     return state; /* WM_STATE + 1: 0 when absent, 4 when iconic */
 }
 
-/* The application's top-level window below a child of the root: the one a window manager marks
- * with WM_STATE, else the child of the root itself. */
-static Window client_window(Window w) {
+static Window find_wm_state(Window w) {
     if (has_wm_state(w)) return w;
     unsigned int count;
     Window *children = children_of(w, &count), found = None;
-    for (unsigned int i = 0; i < count && found == None; i++) {
-        Window inner = client_window(children[i]);
-        if (has_wm_state(inner)) found = inner;
-    }
+    for (unsigned int i = 0; i < count && found == None; i++) found = find_wm_state(children[i]);
     if (children) XFree(children);
+    return found;
+}
+
+/* The application's top-level window below a child of the root: the one a window manager marks
+ * with WM_STATE, else the child of the root itself. Without a window manager (no owner of WM_S<screen>)
+ * there is nothing to look for below it. */
+static Window client_window(Window w) {
+    char name[16];
+    snprintf(name, sizeof name, "WM_S%d", DefaultScreen(dpy));
+    Atom manager = XInternAtom(dpy, name, False);
+    Window found = XGetSelectionOwner(dpy, manager) != None ? find_wm_state(w) : None;
     return found != None ? found : w;
 }
 
