@@ -5,7 +5,9 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 // The programs share one display and one pointer, so the tests take turns.
@@ -13,7 +15,7 @@ using Xunit;
 
 /// <summary>
 /// Starts the built programs as a user does: under mono, from their folder, on the test run's
-/// display, with their data in a folder of the test's own.
+/// display, with their data, their home (Mono's registry) and their temp folder in a folder of the test's own.
 /// </summary>
 sealed class Session : IDisposable
 {
@@ -29,6 +31,8 @@ sealed class Session : IDisposable
     {
         var info = new ProcessStartInfo(file, arguments) { WorkingDirectory = folder ?? BuildFolder, UseShellExecute = false };
         info.EnvironmentVariables["XDG_DATA_HOME"] = DataHome;
+        info.EnvironmentVariables["HOME"] = DataHome;
+        info.EnvironmentVariables["TMPDIR"] = DataHome;
         info.EnvironmentVariables["ALSA_CONFIG_PATH"] = Path.Combine(BuildFolder, "asound.conf");
         if (output != null) { info.RedirectStandardOutput = true; }
         Process process = Process.Start(info);
@@ -52,6 +56,14 @@ sealed class Session : IDisposable
         return folder;
     }
 
+    /// <summary>A folder of the test's own with a copy of both programs and the stand-ins.</summary>
+    public string CopyOfBuild()
+    {
+        string folder = Folder();
+        Tool("cp", "-a \"" + BuildFolder + "/.\" \"" + folder + "\"");
+        return folder;
+    }
+
     public static string Tool(string file, string arguments)
     {
         var info = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true };
@@ -63,12 +75,18 @@ sealed class Session : IDisposable
         }
     }
 
-    /// <summary>The first window whose name matches the pattern, once one is there.</summary>
+    /// <summary>The first shown window whose name matches the pattern, once one is there.</summary>
     public static string Window(string pattern, int milliseconds = 20000)
     {
         string found = null;
-        Eventually(() => (found = Tool("xdotool", "search --name \"" + pattern + "\"").Split('\n')[0]) != "", milliseconds);
+        Eventually(() => (found = Tool("xdotool", "search --onlyvisible --name \"" + pattern + "\"").Split('\n')[0]) != "", milliseconds);
         return found;
+    }
+
+    /// <summary>Rests the pointer on a window, coming from elsewhere: dwell counts only after a move.</summary>
+    public static void Dwell(string window)
+    {
+        Tool("xdotool", "mousemove 250 300 sleep 0.3 mousemove --window " + window + " 10 10");
     }
 
     public static bool Eventually(Func<bool> condition, int milliseconds)
@@ -150,14 +168,12 @@ public class JobTests
             var events = new List<string>();
             session.Start("xev", "-geometry 200x150+0+0", output: line => { lock (events) events.Add(line); });
             Process toolbar = session.Start("mono", "OpenDwell.exe");
-            string start = Session.Window("^Start$");
-            // Dwell counts only once the pointer has left the place where the toolbar started.
-            Session.Tool("xdotool", "mousemove 250 300 sleep 0.3 mousemove --window " + start + " 26 23");
+            Session.Dwell(Session.Window("^Start$"));
             Assert.NotEqual("", Session.Window("^Open Dwell .* Left$", 5000));
             Session.Tool("xdotool", "mousemove 100 75");
             Assert.True(Session.Eventually(() => { lock (events) return events.Any(e => e.StartsWith("ButtonRelease")); }, 5000));
             lock (events) Assert.Contains(events, e => e.Contains("button 1,"));
-            Session.Tool("xdotool", "mousemove --window " + Session.Window("^Close$") + " 26 23");
+            Session.Dwell(Session.Window("^Close$"));
             Assert.True(toolbar.WaitForExit(10000), "the toolbar did not close");
             Assert.Equal(0, toolbar.ExitCode);
             Assert.True(File.Exists(Path.Combine(session.DataHome, "OpenDwell.position")));
@@ -201,8 +217,7 @@ public class JobTests
     {
         using (var session = new Session())
         {
-            string folder = session.Folder(), alone = session.Folder();
-            Session.Tool("cp", "-a \"" + Session.BuildFolder + "/.\" \"" + folder + "\"");
+            string folder = session.CopyOfBuild(), alone = session.Folder();
             File.Copy(Path.Combine(Session.BuildFolder, "OpenDwell-Startup.exe"), Path.Combine(alone, "OpenDwell-Startup.exe"));
             Assert.True(session.Start("mono", "OpenDwell-Startup.exe", folder).WaitForExit(20000));
             Assert.NotEqual("", Session.Window("^Open Dwell ."));
@@ -210,6 +225,108 @@ public class JobTests
             Process launcher = session.Start("mono", "OpenDwell-Startup.exe", alone);
             Assert.NotEqual("", Session.Window("^Open Dwell$"));
             Assert.False(launcher.HasExited);
+        }
+    }
+
+    [Fact]
+    public void The_settings_window_saves_the_target_size_and_start_after_sign_in_chosen_by_dwell()
+    {
+        using (var session = new Session())
+        {
+            session.Start("mono", "OpenDwell.exe");
+            Session.Dwell(Session.Window("^Settings$"));
+            // The target size's + is the one inside its group.
+            string plus = Regex.Match(Session.Tool("xwininfo", "-tree -id " + Session.Window("^Target size$")), "(0x[0-9a-f]+) \"\\+\"").Groups[1].Value;
+            Session.Dwell(plus);
+            string settings = Path.Combine(session.DataHome, "OpenDwell.settings");
+            Assert.True(Session.Eventually(() => File.Exists(settings) && File.ReadAllLines(settings).ElementAtOrDefault(1) == "16", 5000));
+            Session.Dwell(Session.Window("^Start after Windows sign-in$"));
+            string run = Path.Combine(session.DataHome, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml");
+            Assert.True(Session.Eventually(() => File.Exists(run) && File.ReadAllText(run).Contains("</values>"), 5000));
+            XElement value = XDocument.Load(run).Root.Elements("value").Single(v => (string)v.Attribute("name") == "OpenDwell");
+            Assert.Equal("\"" + Path.Combine(Session.BuildFolder, "OpenDwell-Startup.exe") + "\"", value.Value);
+        }
+    }
+
+    [Fact]
+    public void Game_settings_apply_the_game_defaults_chosen_by_dwell()
+    {
+        using (var session = new Session())
+        {
+            string settings = Path.Combine(session.DataHome, "OpenDwell.settings");
+            // Press length 60, hide-circle off and a double-click gap of 150 before the defaults.
+            File.WriteAllLines(settings, new[] { "800", "15", "60", "False", "False", "False", "False", "True", "True", "False", "False", "False", "150", "motion-v2", "0", "False" });
+            session.Start("mono", "OpenDwell.exe");
+            Session.Dwell(Session.Window("^Settings$"));
+            Session.Dwell(Session.Window("^Game settings$"));
+            Session.Dwell(Session.Window("^Apply game defaults$"));
+            // Press length, hide-circle and double-click gap, once the last of their saves is written.
+            string[] expected = { "120", "True", "100" }, saved = null;
+            Session.Eventually(() => { string[] lines = File.ReadAllLines(settings); return (saved = new[] { lines.ElementAtOrDefault(2), lines.ElementAtOrDefault(10), lines.ElementAtOrDefault(12) }).SequenceEqual(expected); }, 5000);
+            Assert.Equal(expected, saved);
+        }
+    }
+
+    [Fact]
+    public void The_osk_button_starts_the_on_screen_keyboard_beside_the_exe()
+    {
+        using (var session = new Session())
+        {
+            string osk = Path.Combine(Session.BuildFolder, "System32", "osk.exe");
+            Func<Process[]> keyboards = () => Process.GetProcessesByName("osk").Where(p => Session.Tool("readlink", "/proc/" + p.Id + "/exe") == osk).ToArray();
+            int[] before = keyboards().Select(p => p.Id).ToArray();
+            session.Start("mono", "OpenDwell.exe");
+            Session.Dwell(Session.Window("^OSK$"));
+            Process keyboard = null;
+            bool started = Session.Eventually(() => (keyboard = keyboards().FirstOrDefault(p => !before.Contains(p.Id))) != null, 10000);
+            if (keyboard != null) keyboard.Kill();
+            Assert.True(started, "no keyboard was started");
+        }
+    }
+
+    [Fact]
+    public void A_window_opened_over_the_toolbar_is_put_back_below_it()
+    {
+        using (var session = new Session())
+        {
+            session.Start("mono", "OpenDwell.exe");
+            string toolbar = Session.Window("^Open Dwell "), listed = "0x" + long.Parse(toolbar).ToString("x") + " ";
+            Match place = Regex.Match(Session.Tool("xwininfo", "-id " + toolbar), @"upper-left X:\s+(-?\d+)\s+Absolute upper-left Y:\s+(-?\d+)");
+            session.Start("xev", "-name covering -geometry 200x200+" + place.Groups[1].Value + "+" + place.Groups[2].Value);
+            Session.Window("^covering$");
+            // xwininfo lists the top-level windows top first.
+            Assert.True(Session.Eventually(() =>
+            {
+                List<string> order = Session.Tool("xwininfo", "-root -children").Split('\n').ToList();
+                return order.FindIndex(l => l.Contains(listed)) < order.FindIndex(l => l.Contains("\"covering\""));
+            }, 3000));
+        }
+    }
+
+    [Fact]
+    public void Diagnostics_log_states_while_the_marker_stands_beside_the_exe()
+    {
+        using (var session = new Session())
+        {
+            string folder = session.CopyOfBuild();
+            File.WriteAllText(Path.Combine(folder, "OpenDwell-diagnostics.enabled"), "");
+            session.Start("mono", "OpenDwell.exe", folder);
+            string log = Path.Combine(session.DataHome, "OpenDwell-diagnostics.txt");
+            Assert.True(Session.Eventually(() => File.Exists(log) && File.ReadAllText(log).Contains(" phase="), 20000));
+        }
+    }
+
+    [Fact]
+    public void A_crash_exits_with_10_and_writes_the_error_log_beside_the_exe()
+    {
+        using (var session = new Session())
+        {
+            string folder = session.CopyOfBuild();
+            // With no display, Windows Forms cannot start.
+            Process crashed = session.Start("env", "-u DISPLAY mono OpenDwell.exe --self-test", folder);
+            Assert.True(crashed.WaitForExit(60000));
+            Assert.Equal(10, crashed.ExitCode);
+            Assert.True(File.Exists(Path.Combine(folder, "OpenDwell-error.txt")));
         }
     }
 }
