@@ -451,7 +451,7 @@ class DwellClicker : Form {
                     if(a=="Right") graphics.FillRectangle(ink,34,9,10,14);
                     graphics.DrawArc(pen,22,6,23,18,180,180);graphics.DrawLine(pen,22,15,22,33);graphics.DrawArc(pen,22,23,23,20,0,180);graphics.DrawLine(pen,45,15,45,33);
                     graphics.DrawLine(pen,33,7,33,24);graphics.DrawLine(pen,23,24,44,24);
-                    if(a=="Double") graphics.DrawString("2",new Font("Segoe UI",12,FontStyle.Bold),ink,46,16);
+                    if(a=="Double") using(var two=new Font("Segoe UI",12,FontStyle.Bold)) graphics.DrawString("2",two,ink,46,16);
                     if(a=="Drag") {graphics.DrawLine(pen,9,20,19,20);graphics.DrawLine(pen,14,15,19,20);graphics.DrawLine(pen,14,25,19,20);}
                 }
                 else if (a=="Start" || a=="Stop"){
@@ -1319,7 +1319,8 @@ class DwellClicker : Form {
         SynchronizeGamePointer(pointer,pointerRoot,own,windowsOsk,now);
         // Input into the on-screen keyboard needs UIAccess or administrator rights. Otherwise the
         // status explains why dwell clicks there may have no effect.
-        if(windowsOsk && (OpenDwellRuntime.IsStoreBuild || (!inputUiAccess && !IsAdministrator())))
+        bool oskWarning=windowsOsk && (OpenDwellRuntime.IsStoreBuild || (!inputUiAccess && !IsAdministrator()));
+        if(oskWarning)
             status.Text=OpenDwellRuntime.IsStoreBuild?"Protected-window input is unsupported in this Store build":"OSK input needs the trusted accessibility installation.";
         diagnosticOwnRoot=own;diagnosticTarget=OwnControlName(target);
         if(clickedControl!=null) {
@@ -1364,5 +1365,5 @@ class DwellClicker : Form {
             anchor=Cursor.Position;
         }
         Text="Open Dwell • "+(enabled?mode:"paused")+(pulse.HoldingRight?" • holding right":drag?" • dragging":"");
-        status.Text=inputError!=""?inputError:(enabled?"Active":"Paused")+" | "+mode+(pulse.HoldingRight?" (holding right)":pulse.HoldingLeft?" (holding left)":"")+" | Hover Start/Stop or Release";}
+        if(!oskWarning) status.Text=inputError!=""?inputError:(enabled?"Active":"Paused")+" | "+mode+(pulse.HoldingRight?" (holding right)":pulse.HoldingLeft?" (holding left)":"")+" | Hover Start/Stop or Release";}
 }

@@ -45,6 +45,7 @@ class PositionPicker:IDisposable
 	   BackColor=LightTheme?Color.FromArgb(235,235,235):Color.FromArgb(35,35,35),
 	   ForeColor=LightTheme?Color.Black:Color.White,FlatStyle=FlatStyle.Flat};
 	   b.Click+=delegate{ObservePointer(Cursor.Position);Select(col,row);};
+	   b.Disposed+=delegate{b.Font.Dispose();};
    // The user closing a picker window (e.g. ALT+F4) is a cancellation.
    f.FormClosed+=delegate{if(open&&!completing)Complete(null,f);};
    f.Controls.Add(b);Windows.Add(f);f.Show();

@@ -268,19 +268,35 @@ public class JobTests
     }
 
     [Fact]
-    public void The_osk_button_starts_the_on_screen_keyboard_beside_the_exe()
+    public void The_osk_button_starts_the_on_screen_keyboard_beside_the_exe_and_a_plain_user_is_told_it_needs_rights()
     {
         using (var session = new Session())
         {
             string osk = Path.Combine(Session.BuildFolder, "System32", "osk.exe");
             Func<Process[]> keyboards = () => Process.GetProcessesByName("osk").Where(p => Session.Tool("readlink", "/proc/" + p.Id + "/exe") == osk).ToArray();
             int[] before = keyboards().Select(p => p.Id).ToArray();
-            session.Start("mono", "OpenDwell.exe");
+            // A user without administrator rights, who reads the display's cookie from the test's folder.
+            string cookie = Path.Combine(session.DataHome, "Xauthority"), xauthority = Environment.GetEnvironmentVariable("XAUTHORITY");
+            if (xauthority != null) File.Copy(xauthority, cookie);
+            Session.Tool("chmod", "-R a+rwX \"" + session.DataHome + "\"");
+            session.Start("setpriv", "--reuid=nobody --regid=nogroup --clear-groups env XAUTHORITY=\"" + cookie + "\" mono OpenDwell.exe");
             Session.Dwell(Session.Window("^OSK$"));
             Process keyboard = null;
             bool started = Session.Eventually(() => (keyboard = keyboards().FirstOrDefault(p => !before.Contains(p.Id))) != null, 10000);
-            if (keyboard != null) keyboard.Kill();
-            Assert.True(started, "no keyboard was started");
+            try
+            {
+                Assert.True(started, "no keyboard was started");
+                // The settings window's status line says why clicks into the keyboard may do nothing.
+                Session.Dwell(Session.Window("^Settings$"));
+                Session.Window("^Game settings$");
+                Session.Dwell(Session.Window("^Start$"));
+                Session.Window("^Open Dwell .* Left$", 5000);
+                Session.Tool("xdotool", "mousemove --window " + Session.Window("^xvkbd") + " 5 5");
+                Assert.NotEqual("", Session.Window("^OSK input needs the trusted accessibility installation\\.$", 3000));
+                // Nothing later in the tick puts the plain status back while the pointer stays.
+                Assert.False(Session.Eventually(() => Session.Tool("xdotool", "search --onlyvisible --name \"^Active \"") != "", 1000));
+            }
+            finally { if (keyboard != null) keyboard.Kill(); }
         }
     }
 
