@@ -272,14 +272,14 @@ public class JobTests
     {
         using (var session = new Session())
         {
-            string osk = Path.Combine(Session.BuildFolder, "System32", "osk.exe");
+            // A user without administrator rights, who runs a copy of the build and reads the display's cookie from the test's folders.
+            string folder = session.CopyOfBuild(), osk = Path.Combine(folder, "System32", "osk.exe");
             Func<Process[]> keyboards = () => Process.GetProcessesByName("osk").Where(p => Session.Tool("readlink", "/proc/" + p.Id + "/exe") == osk).ToArray();
             int[] before = keyboards().Select(p => p.Id).ToArray();
-            // A user without administrator rights, who reads the display's cookie from the test's folder.
             string cookie = Path.Combine(session.DataHome, "Xauthority"), xauthority = Environment.GetEnvironmentVariable("XAUTHORITY");
             if (xauthority != null) File.Copy(xauthority, cookie);
             Session.Tool("chmod", "-R a+rwX \"" + session.DataHome + "\"");
-            session.Start("setpriv", "--reuid=nobody --regid=nogroup --clear-groups env XAUTHORITY=\"" + cookie + "\" mono OpenDwell.exe");
+            session.Start("setpriv", "--reuid=nobody --regid=nogroup --clear-groups env XAUTHORITY=\"" + cookie + "\" mono OpenDwell.exe", folder);
             Session.Dwell(Session.Window("^OSK$"));
             Process keyboard = null;
             bool started = Session.Eventually(() => (keyboard = keyboards().FirstOrDefault(p => !before.Contains(p.Id))) != null, 10000);
