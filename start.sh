@@ -8,8 +8,8 @@ program="${1:-OpenDwell.exe}"
 shift || true
 for file in OpenDwell.exe OpenDwell-Startup.exe libuser32.so; do
   if [ ! -e "$here/build/$file" ]; then
-    dotnet build -nologo -v q "$here/001_part/OpenDwell.csproj" &&
-      dotnet build -nologo -v q "$here/002_part/OpenDwell-Startup.csproj" || exit 1
+    dotnet build -nologo -v q "$here/src/OpenDwell/OpenDwell.csproj" &&
+      dotnet build -nologo -v q "$here/src/OpenDwell-Startup/OpenDwell-Startup.csproj" || exit 1
     break
   fi
 done
