@@ -12,9 +12,9 @@ using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-[StructLayout(LayoutKind.Sequential)] struct INPUT { public uint type; public MI mi; }
-[StructLayout(LayoutKind.Sequential)] struct MI { public int x; public int y; public uint data; public uint flags; public uint time; public UIntPtr extra; }
-[StructLayout(LayoutKind.Sequential)] struct RID { public ushort page; public ushort usage; public uint flags; public IntPtr target; }
+[StructLayout(LayoutKind.Sequential)] struct INPUT { public uint type; public MOUSEINPUT mi; }
+[StructLayout(LayoutKind.Sequential)] struct MOUSEINPUT { public int x; public int y; public uint data; public uint flags; public uint time; public UIntPtr extra; }
+[StructLayout(LayoutKind.Sequential)] struct RAWINPUTDEVICE { public ushort page; public ushort usage; public uint flags; public IntPtr target; }
 [StructLayout(LayoutKind.Sequential)] struct CursorClip { public int Left; public int Top; public int Right; public int Bottom; }
 class DwellClicker : Form {
     const bool GameModeAlways=true;
@@ -33,7 +33,7 @@ class DwellClicker : Form {
     [DllImport("user32.dll")] static extern uint GetDpiForWindow(IntPtr window);
     [DllImport("user32.dll")] static extern bool IsProcessDPIAware();
     [DllImport("dwmapi.dll")] static extern int DwmGetWindowAttribute(IntPtr window, int attribute, out CursorClip rect, int size);
-    [DllImport("user32.dll", SetLastError=true)] static extern bool RegisterRawInputDevices(RID[] devices, uint count, uint size);
+    [DllImport("user32.dll", SetLastError=true)] static extern bool RegisterRawInputDevices(RAWINPUTDEVICE[] devices, uint count, uint size);
     [DllImport("user32.dll")] static extern uint GetRawInputData(IntPtr h, uint command, [Out] byte[] bytes, ref uint size, uint header);
     [DllImport("user32.dll")] static extern bool GetWindowRect(IntPtr window, out CursorClip rectangle);
     [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
@@ -842,7 +842,7 @@ class DwellClicker : Form {
     /// arriving while another window, such as a game, is in the foreground. The self-test exits
     /// with code 9 if this registration fails.
     /// </summary>
-    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); rawRegistered=RegisterRawInputDevices(new[]{new RID{page=1,usage=2,flags=0x00000100,target=Handle}},1,(uint)Marshal.SizeOf(typeof(RID))); }
+    protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); rawRegistered=RegisterRawInputDevices(new[]{new RAWINPUTDEVICE{page=1,usage=2,flags=0x00000100,target=Handle}},1,(uint)Marshal.SizeOf(typeof(RAWINPUTDEVICE))); }
     protected override void WndProc(ref Message m){
         // Same no-activate answer as the ring. Pressing the toolbar must not steal the foreground
         // from the window the user is working in.
@@ -896,7 +896,7 @@ class DwellClicker : Form {
     }
     uint SendClickPair(uint[] flags) {
         var inputs=new INPUT[flags.Length];
-        for(int i=0;i<flags.Length;i++) inputs[i]=new INPUT{type=0,mi=new MI{flags=flags[i]}};
+        for(int i=0;i<flags.Length;i++) inputs[i]=new INPUT{type=0,mi=new MOUSEINPUT{flags=flags[i]}};
         // One SendInput call delivers the whole batch; a short count turns dwell clicking off.
         uint sent=SendInput((uint)inputs.Length,inputs,Marshal.SizeOf(typeof(INPUT)));
         if(diagnostics && clock.ElapsedMilliseconds<=DiagnosticDuration) {
@@ -936,7 +936,7 @@ class DwellClicker : Form {
             // Flags are absolute (0x8000), virtual desktop (0x4000), no coalescing (0x2000) and
             // move (0x0001). The extra value is the tag that ObserveRaw filters out, so the two
             // must stay identical.
-            var input=new INPUT{type=0,mi=new MI{x=x,y=y,flags=0x8000|0x4000|0x2000|0x0001,extra=new UIntPtr(0x4F444D53)}};
+            var input=new INPUT{type=0,mi=new MOUSEINPUT{x=x,y=y,flags=0x8000|0x4000|0x2000|0x0001,extra=new UIntPtr(0x4F444D53)}};
             bool sent=SendInput(1,new[]{input},Marshal.SizeOf(typeof(INPUT)))==1;
             gameSyncBlocked=!sent; TraceMouseInput(0xE001,sent,false); return sent;
         });
@@ -944,7 +944,7 @@ class DwellClicker : Form {
     bool SendVia(uint flags,bool old) {
         // mouse_event returns nothing, so legacy delivery always reports success.
         if(old){mouse_event(flags,0,0,0,UIntPtr.Zero);TraceMouseInput(flags,true,true);return true;}
-        INPUT[] inputs=new[]{new INPUT{type=0,mi=new MI{flags=flags}}};
+        INPUT[] inputs=new[]{new INPUT{type=0,mi=new MOUSEINPUT{flags=flags}}};
         bool sent=SendInput(1,inputs,Marshal.SizeOf(typeof(INPUT)))==1;TraceMouseInput(flags,sent,false);
         if (!sent)
         {
