@@ -187,11 +187,11 @@ class DwellClicker : Form {
     /// </summary>
     bool DiagnosticsEnabled { get { long now=clock.ElapsedMilliseconds; if (now>=nextDiagnosticsCheck) { diagnostics=File.Exists(OpenDwellRuntime.DiagnosticsEnabledPath); nextDiagnosticsCheck=now+1000; } return diagnostics; } }
     static string OwnControlName(Control control) { if (control==null) return "none"; if (control is ButtonBase) return control.Text.Replace("\r"," ").Replace("\n"," "); return control.GetType().Name; }
-    void TraceMouseInput(uint flags, bool accepted, bool old) {
+    void TraceMouseInput(uint flags, bool accepted, bool legacyInput) {
         if (!DiagnosticsEnabled || clock.ElapsedMilliseconds>DiagnosticDuration) return;
         // 0xE001 is the synchronized move. Its entries are throttled to one per 250 ms.
         if (flags==0xE001) { long now=clock.ElapsedMilliseconds; if (now<nextMoveDiagnostic) return; nextMoveDiagnostic=now+250; }
-        try { OpenDwellRuntime.AppendAllText(OpenDwellRuntime.DiagnosticsLogPath,DateTime.UtcNow.ToString("o")+" mouseFlags="+flags+" accepted="+accepted+" legacy="+old+"\r\n"); } catch {}
+        try { OpenDwellRuntime.AppendAllText(OpenDwellRuntime.DiagnosticsLogPath,DateTime.UtcNow.ToString("o")+" mouseFlags="+flags+" accepted="+accepted+" legacy="+legacyInput+"\r\n"); } catch {}
         nextDiagnostic=0;
     }
     void TraceDwell(string phase, int percent) {
@@ -207,7 +207,7 @@ class DwellClicker : Form {
             }
             Point pointAbsolute=Cursor.Position;
             CursorClip clipAbsolute; bool clipped=GetClipCursor(out clipAbsolute);
-            string clipped_rel=clipped?(clipAbsolute.Left-Left)+","+(clipAbsolute.Top-Top)+","+(clipAbsolute.Right-clipAbsolute.Left)+","+(clipAbsolute.Bottom-clipAbsolute.Top):"unavailable";
+            string clipRel=clipped?(clipAbsolute.Left-Left)+","+(clipAbsolute.Top-Top)+","+(clipAbsolute.Right-clipAbsolute.Left)+","+(clipAbsolute.Bottom-clipAbsolute.Top):"unavailable";
             Point physicalAbsolute; CursorClip visibleAbsolute; string physicalRel="unavailable";
             // DWM attribute 9 is the extended frame bounds, a 16-byte rectangle. This logs where
             // the pointer lies against the visible frame in physical pixels.
@@ -223,7 +223,7 @@ class DwellClicker : Form {
             IntPtr pointerTarget=GetAncestor(WindowFromPoint(pointAbsolute),2);
             IntPtr foregroundTarget=GetAncestor(GetForegroundWindow(),2);
             OpenDwellRuntime.AppendAllText(log,"display ringVisible="+ring.Visible+" visual="+visual.Checked+" hideGame="+hideGameCircle.Checked+" ringRel="+(ring.Left-pointAbsolute.X)+","+(ring.Top-pointAbsolute.Y)+" ownLeft="+pulse.HoldingLeft+" ownRight="+pulse.HoldingRight+" modeLocked="+ModeIsLocked+" pointerSyberia="+IsRightHoldGame(pointerTarget)+" foregroundSyberia="+IsRightHoldGame(foregroundTarget)+" sameForeground="+(pointerTarget==foregroundTarget)+"\r\n");
-            OpenDwellRuntime.AppendAllText(log,DateTime.UtcNow.ToString("o")+" phase="+phase+" on="+enabled+" appEnabled="+Enabled+" mode="+mode+" latched="+latched+" percent="+percent+" elapsedDwell="+(now-since)+" resets="+diagnosticResets+" lastReset="+diagnosticReason+" pulse="+pulse.Busy+" leftHeld="+((GetAsyncKeyState(1)<0))+" rightHeld="+((GetAsyncKeyState(2)<0))+" raw="+rawMotion.Checked+" inputError="+(!string.IsNullOrEmpty(inputError))+" pointerRel="+(pointAbsolute.X-Left)+","+(pointAbsolute.Y-Top)+" barContains="+Bounds.Contains(pointAbsolute)+" barVisible="+Visible+" barSize="+Width+","+Height+" ownRoot="+diagnosticOwnRoot+" target="+diagnosticTarget+" clicked="+OwnControlName(clickedControl)+" hovered="+OwnControlName(hovered)+" gameSync="+syncGame.Checked+" syncBlocked="+gameSyncBlocked+" pointerOsk="+IsWindowsOsk(GetAncestor(WindowFromPoint(pointAbsolute),2))+" rightPointOwn="+rightPointOwn+" settingsVisible="+settings.Visible+" gameSettingsVisible="+gameSettings.Visible+" clipRel="+clipped_rel+" physicalRel="+physicalRel+"\r\n");
+            OpenDwellRuntime.AppendAllText(log,DateTime.UtcNow.ToString("o")+" phase="+phase+" on="+enabled+" appEnabled="+Enabled+" mode="+mode+" latched="+latched+" percent="+percent+" elapsedDwell="+(now-since)+" resets="+diagnosticResets+" lastReset="+diagnosticReason+" pulse="+pulse.Busy+" leftHeld="+((GetAsyncKeyState(1)<0))+" rightHeld="+((GetAsyncKeyState(2)<0))+" raw="+rawMotion.Checked+" inputError="+(!string.IsNullOrEmpty(inputError))+" pointerRel="+(pointAbsolute.X-Left)+","+(pointAbsolute.Y-Top)+" barContains="+Bounds.Contains(pointAbsolute)+" barVisible="+Visible+" barSize="+Width+","+Height+" ownRoot="+diagnosticOwnRoot+" target="+diagnosticTarget+" clicked="+OwnControlName(clickedControl)+" hovered="+OwnControlName(hovered)+" gameSync="+syncGame.Checked+" syncBlocked="+gameSyncBlocked+" pointerOsk="+IsWindowsOsk(GetAncestor(WindowFromPoint(pointAbsolute),2))+" rightPointOwn="+rightPointOwn+" settingsVisible="+settings.Visible+" gameSettingsVisible="+gameSettings.Visible+" clipRel="+clipRel+" physicalRel="+physicalRel+"\r\n");
         } catch {}
     }
     public DwellClicker() {
@@ -307,21 +307,21 @@ class DwellClicker : Form {
         control.Invalidate();
     }
     static string StartupCommand() { return "\""+Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"OpenDwell-Startup.exe")+"\""; }
-    void LoadPreferences(string[] s) {
+    void LoadPreferences(string[] lines) {
         // Index 3 is skipped. Indexes 0–2 and 4–5 are required, so a shorter file stops loading.
-        delay.Value=decimal.Parse(s[0]); radius.Value=decimal.Parse(s[1]); hold.Value=decimal.Parse(s[2]);repeat.Checked=bool.Parse(s[4]); snap.Checked=bool.Parse(s[5]);
-        if(s.Length>6)soundEnabled=bool.Parse(s[6]); if(s.Length>7)visual.Checked=bool.Parse(s[7]);
+        delay.Value=decimal.Parse(lines[0]); radius.Value=decimal.Parse(lines[1]); hold.Value=decimal.Parse(lines[2]);repeat.Checked=bool.Parse(lines[4]); snap.Checked=bool.Parse(lines[5]);
+        if(lines.Length>6)soundEnabled=bool.Parse(lines[6]); if(lines.Length>7)visual.Checked=bool.Parse(lines[7]);
         // Motion and hide-circle values are applied only from files stamped "motion-v2".
-        bool motionV2=s.Length>13 && s[13]=="motion-v2";
+        bool motionV2=lines.Length>13 && lines[13]=="motion-v2";
         // Without the motion-v2 stamp at index 13, raw motion and hide-circle stay off even if
         // values exist.
-        rawMotion.Checked=motionV2 && s.Length>9 && bool.Parse(s[9]);
-        hideGameCircle.Checked=motionV2 && s.Length>10 && bool.Parse(s[10]);
-        if(s.Length>11)legacy.Checked=bool.Parse(s[11]); if(s.Length>12)doubleGap.Value=decimal.Parse(s[12]);
+        rawMotion.Checked=motionV2 && lines.Length>9 && bool.Parse(lines[9]);
+        hideGameCircle.Checked=motionV2 && lines.Length>10 && bool.Parse(lines[10]);
+        if(lines.Length>11)legacy.Checked=bool.Parse(lines[11]); if(lines.Length>12)doubleGap.Value=decimal.Parse(lines[12]);
         // An out-of-range colour index is ignored and the current colour stays.
-        int savedColor; if(s.Length>14 && int.TryParse(s[14],out savedColor) && savedColor>=0 && savedColor<CircleColors.Length)circleColorIndex=savedColor; UpdateCircleColors();
+        int savedColor; if(lines.Length>14 && int.TryParse(lines[14],out savedColor) && savedColor>=0 && savedColor<CircleColors.Length)circleColorIndex=savedColor; UpdateCircleColors();
         // ETS2 synchronization defaults on for existing files that predate this key.
-        if(s.Length>15)syncGame.Checked=bool.Parse(s[15]);
+        if(lines.Length>15)syncGame.Checked=bool.Parse(lines[15]);
     }
     void SaveSettings() {
         if(!settingsReady)return;
@@ -445,17 +445,17 @@ class DwellClicker : Form {
             GraphicsState state=graphics.Save(); graphics.ScaleTransform(52f/66f,0.72f);
             Color inkColor=Selected?Color.FromArgb(74,232,125):ForeColor;
             using(var pen=new Pen(inkColor,2.4f))using(var ink=new SolidBrush(inkColor)){
-                string a=Text;
-                if(a=="Left"||a=="Right"||a=="Double"||a=="Drag") {
-                    if(a=="Left"||a=="Double") graphics.FillRectangle(ink,23,9,10,14);
-                    if(a=="Right") graphics.FillRectangle(ink,34,9,10,14);
+                string label=Text;
+                if(label=="Left"||label=="Right"||label=="Double"||label=="Drag") {
+                    if(label=="Left"||label=="Double") graphics.FillRectangle(ink,23,9,10,14);
+                    if(label=="Right") graphics.FillRectangle(ink,34,9,10,14);
                     graphics.DrawArc(pen,22,6,23,18,180,180);graphics.DrawLine(pen,22,15,22,33);graphics.DrawArc(pen,22,23,23,20,0,180);graphics.DrawLine(pen,45,15,45,33);
                     graphics.DrawLine(pen,33,7,33,24);graphics.DrawLine(pen,23,24,44,24);
-                    if(a=="Double") using(var two=new Font("Segoe UI",12,FontStyle.Bold)) graphics.DrawString("2",two,ink,46,16);
-                    if(a=="Drag") {graphics.DrawLine(pen,9,20,19,20);graphics.DrawLine(pen,14,15,19,20);graphics.DrawLine(pen,14,25,19,20);}
+                    if(label=="Double") using(var two=new Font("Segoe UI",12,FontStyle.Bold)) graphics.DrawString("2",two,ink,46,16);
+                    if(label=="Drag") {graphics.DrawLine(pen,9,20,19,20);graphics.DrawLine(pen,14,15,19,20);graphics.DrawLine(pen,14,25,19,20);}
                 }
-                else if (a=="Start" || a=="Stop"){
-                    bool isStop=a=="Stop";
+                else if (label=="Start" || label=="Stop"){
+                    bool isStop=label=="Stop";
                     Color buttonColor=isStop?Color.FromArgb(74,232,125):Color.FromArgb(239,83,80);
                     using(var fill=new SolidBrush(buttonColor))
                     using(var border=new Pen(Color.FromArgb(220,220,220),1.2f))
@@ -465,10 +465,10 @@ class DwellClicker : Form {
                         graphics.DrawArc(icon,25,13,18,18,-45,270);graphics.DrawLine(icon,34,10,34,22);
                     }
                 }
-                else if (a=="Release"){graphics.DrawArc(pen,22,9,25,28,30,290);graphics.DrawLine(pen,22,9,22,20);graphics.DrawLine(pen,22,20,32,20);}
-                else if (a=="OSK"){graphics.DrawRectangle(pen,11,11,44,25);for(int r=0;r<2;r++)for(int i=0;i<6;i++)graphics.FillRectangle(ink,16+i*6,16+r*6,3,3);graphics.DrawLine(pen,23,31,43,31);}
-                else if (a=="Position"){graphics.DrawLine(pen,14,22,52,22);graphics.DrawLine(pen,33,5,33,39);graphics.DrawLine(pen,14,22,21,15);graphics.DrawLine(pen,14,22,21,29);graphics.DrawLine(pen,52,22,45,15);graphics.DrawLine(pen,52,22,45,29);graphics.DrawLine(pen,33,5,26,12);graphics.DrawLine(pen,33,5,40,12);graphics.DrawLine(pen,33,39,26,32);graphics.DrawLine(pen,33,39,40,32);}
-                else if (a=="Settings"){graphics.DrawEllipse(pen,23,10,22,22);graphics.DrawEllipse(pen,30,17,8,8);for(int i=0;i<8;i++){double angle=i*Math.PI/4;graphics.DrawLine(pen,34+(float)Math.Cos(angle)*13,21+(float)Math.Sin(angle)*13,34+(float)Math.Cos(angle)*18,21+(float)Math.Sin(angle)*18);}}
+                else if (label=="Release"){graphics.DrawArc(pen,22,9,25,28,30,290);graphics.DrawLine(pen,22,9,22,20);graphics.DrawLine(pen,22,20,32,20);}
+                else if (label=="OSK"){graphics.DrawRectangle(pen,11,11,44,25);for(int r=0;r<2;r++)for(int i=0;i<6;i++)graphics.FillRectangle(ink,16+i*6,16+r*6,3,3);graphics.DrawLine(pen,23,31,43,31);}
+                else if (label=="Position"){graphics.DrawLine(pen,14,22,52,22);graphics.DrawLine(pen,33,5,33,39);graphics.DrawLine(pen,14,22,21,15);graphics.DrawLine(pen,14,22,21,29);graphics.DrawLine(pen,52,22,45,15);graphics.DrawLine(pen,52,22,45,29);graphics.DrawLine(pen,33,5,26,12);graphics.DrawLine(pen,33,5,40,12);graphics.DrawLine(pen,33,39,26,32);graphics.DrawLine(pen,33,39,40,32);}
+                else if (label=="Settings"){graphics.DrawEllipse(pen,23,10,22,22);graphics.DrawEllipse(pen,30,17,8,8);for(int i=0;i<8;i++){double angle=i*Math.PI/4;graphics.DrawLine(pen,34+(float)Math.Cos(angle)*13,21+(float)Math.Sin(angle)*13,34+(float)Math.Cos(angle)*18,21+(float)Math.Sin(angle)*18);}}
                 else {graphics.DrawLine(pen,24,12,43,32);graphics.DrawLine(pen,43,12,24,32);}
             }
             graphics.Restore(state);
@@ -851,7 +851,7 @@ class DwellClicker : Form {
         // packet. The header is 24 bytes in a 64-bit process and 16 in a 32-bit one, so the mouse
         // payload starts at that offset. The 256-byte buffer is more than one mouse packet needs.
         // A failed read returns uint.MaxValue, and ObserveRaw rejects that.
-        if(m.Msg==0x00FF){uint got=(uint)rawBuffer.Length;uint header=(uint)(IntPtr.Size==8?24:16);var ok=GetRawInputData(m.LParam,0x10000003,rawBuffer,ref got,header);ObserveRaw(ok,header);}
+        if(m.Msg==0x00FF){uint got=(uint)rawBuffer.Length;uint header=(uint)(IntPtr.Size==8?24:16);var copied=GetRawInputData(m.LParam,0x10000003,rawBuffer,ref got,header);ObserveRaw(copied,header);}
         // After WM_DISPLAYCHANGE (0x007E), the topmost keeper is told to re-evaluate for the new
         // monitor layout.
         base.WndProc(ref m); if(m.Msg==0x007E && topmostKeeper!=null) topmostKeeper.DisplayChanged(); }
@@ -876,7 +876,7 @@ class DwellClicker : Form {
     /// The legacy choice is captured now, so toggling it mid-click cannot switch delivery between
     /// down and up.
     /// </summary>
-    Func<uint,bool> SelectSender() { bool old=legacy.Checked; return delegate(uint flags){return SendVia(flags,old);}; }
+    Func<uint,bool> SelectSender() { bool legacyInput=legacy.Checked; return delegate(uint flags){return SendVia(flags,legacyInput);}; }
     static string InputTargetProcess(IntPtr root) {
         uint process; GetWindowThreadProcessId(root,out process);
         try { using(var p=Process.GetProcessById((int)process)) return p.ProcessName; } catch { return "unknown"; }
@@ -941,9 +941,9 @@ class DwellClicker : Form {
             gameSyncBlocked=!sent; TraceMouseInput(0xE001,sent,false); return sent;
         });
     }
-    bool SendVia(uint flags,bool old) {
+    bool SendVia(uint flags,bool legacyInput) {
         // mouse_event returns nothing, so legacy delivery always reports success.
-        if(old){mouse_event(flags,0,0,0,UIntPtr.Zero);TraceMouseInput(flags,true,true);return true;}
+        if(legacyInput){mouse_event(flags,0,0,0,UIntPtr.Zero);TraceMouseInput(flags,true,true);return true;}
         INPUT[] inputs=new[]{new INPUT{type=0,mi=new MOUSEINPUT{flags=flags}}};
         bool sent=SendInput(1,inputs,Marshal.SizeOf(typeof(INPUT)))==1;TraceMouseInput(flags,sent,false);
         if (!sent)
@@ -1107,11 +1107,11 @@ class DwellClicker : Form {
     }
     void FinishToolbarMove() { PlaceAfterDrag(Screen.FromRectangle(Bounds).WorkingArea,Bounds); }
     void RestorePosition() {
-        try {var s=File.ReadAllLines(positionFile);int x,y;if(s.Length<2||!int.TryParse(s[0],out x)||!int.TryParse(s[1],out y))return;
+        try {var lines=File.ReadAllLines(positionFile);int x,y;if(lines.Length<2||!int.TryParse(lines[0],out x)||!int.TryParse(lines[1],out y))return;
             Rectangle area=Screen.FromPoint(new Point(x,y)).WorkingArea;StartPosition=FormStartPosition.Manual;
             // A saved orientation is reapplied, and a docked edge is snapped flush after clamping
             // to the current work area.
-            if(s.Length>=3 && (s[2]=="Horizontal"||s[2]=="Vertical")){ ApplyOrientation(s[2]=="Horizontal");dockEdge=s.Length>=4&&(s[3]=="Top"||s[3]=="Bottom")?s[3]:"None";var p=ClampPosition(area,Size,new Point(x,y));if(horizontal&&dockEdge=="Top")p.Y=area.Top;else if(horizontal&&dockEdge=="Bottom")p.Y=Math.Max(area.Top,area.Bottom-Height);Location=p; }
+            if(lines.Length>=3 && (lines[2]=="Horizontal"||lines[2]=="Vertical")){ ApplyOrientation(lines[2]=="Horizontal");dockEdge=lines.Length>=4&&(lines[3]=="Top"||lines[3]=="Bottom")?lines[3]:"None";var p=ClampPosition(area,Size,new Point(x,y));if(horizontal&&dockEdge=="Top")p.Y=area.Top;else if(horizontal&&dockEdge=="Bottom")p.Y=Math.Max(area.Top,area.Bottom-Height);Location=p; }
             else PlaceAfterDrag(area,new Rectangle(new Point(x,y),Size));
         } catch {}
     }
@@ -1200,15 +1200,15 @@ class DwellClicker : Form {
             RequireRightHold(events.Count==1,"holding must not repeat right-down or send right-up");
             // The hold lasts one full dwell of stillness: one ms short keeps it, reaching it
             // releases.
-            enterGame();long quarter=(long)delay.Value;
-            RequireRightHold(ObserveRightHoldActivity(Cursor.Position,false,quarter-1),"hold allows a full dwell to start moving");
-            RequireRightHold(!ObserveRightHoldActivity(Cursor.Position,false,quarter) && !pulse.Busy && latched && ModeIsLocked && events.Count==2 && events[1]==0x0010,"stationary pause releases a camera-locked cursor without unlocking the mode");
+            enterGame();long dwell=(long)delay.Value;
+            RequireRightHold(ObserveRightHoldActivity(Cursor.Position,false,dwell-1),"hold allows a full dwell to start moving");
+            RequireRightHold(!ObserveRightHoldActivity(Cursor.Position,false,dwell) && !pulse.Busy && latched && ModeIsLocked && events.Count==2 && events[1]==0x0010,"stationary pause releases a camera-locked cursor without unlocking the mode");
             // A stale raw-movement flag must not keep a stationary hold alive.
             rawMotion.Checked=true;enterGame();rawMoved=true;
-            RequireRightHold(!ObserveRightHoldActivity(Cursor.Position,false,quarter) && latched && !rawMoved,"advanced raw checking must not rearm from stale camera movement");
-            rawMotion.Checked=oldRaw;enterGame();long oneEighth=Math.Max(1L,quarter/2);
-            for(int i=1;i<=5;i++)RequireRightHold(ObserveRightHoldActivity(Cursor.Position,true,i*oneEighth),"raw physical motion keeps a recentered camera cursor held");
-            RequireRightHold(events.Count==1 && !ObserveRightHoldActivity(Cursor.Position,false,5*oneEighth+quarter) && events.Count==2 && events[1]==0x0010,"camera hold ends when physical motion stops");
+            RequireRightHold(!ObserveRightHoldActivity(Cursor.Position,false,dwell) && latched && !rawMoved,"advanced raw checking must not rearm from stale camera movement");
+            rawMotion.Checked=oldRaw;enterGame();long halfDwell=Math.Max(1L,dwell/2);
+            for(int i=1;i<=5;i++)RequireRightHold(ObserveRightHoldActivity(Cursor.Position,true,i*halfDwell),"raw physical motion keeps a recentered camera cursor held");
+            RequireRightHold(events.Count==1 && !ObserveRightHoldActivity(Cursor.Position,false,5*halfDwell+dwell) && events.Count==2 && events[1]==0x0010,"camera hold ends when physical motion stops");
             for(int scope=0;scope<4;scope++) {
                 enterGame();
                 if(scope==3)enabled=false;
