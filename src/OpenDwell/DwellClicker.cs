@@ -139,7 +139,7 @@ class DwellClicker : Form {
                 if (args[0]=="--preview-settings" || args[0]=="--preview-settings-light") app.settings.Show(app);
                 if (args[0]=="--preview-games") app.gameSettings.Show(app);
                 Application.DoEvents();
-                Form capture = args[0]=="--preview-circle"?(Form)app.ring:args[0]=="--preview-games"?(Form)app.gameSettings:(args[0]=="--preview-settings" || args[0]=="--preview-settings-light"?app.settings:(Form)app);
+                Form capture = args[0]=="--preview-circle"?app.ring:args[0]=="--preview-games"?app.gameSettings:(args[0]=="--preview-settings" || args[0]=="--preview-settings-light"?app.settings:app);
                 using (var image=new Bitmap(capture.Width,capture.Height)) { capture.DrawToBitmap(image,new Rectangle(0,0,capture.Width,capture.Height));
                     // The ring's key colour becomes transparent so the saved image shows only the
                     // circle.
@@ -246,8 +246,7 @@ class DwellClicker : Form {
         pause=Btn("Start",delegate{Toggle();}); toolbar.Controls.Add(pause);
         foreach(string label in new[]{"Left","Right","Double","Drag"}){ string choice=label;
             toolbar.Controls.Add(Btn(label,delegate{SelectMode(choice);}));}
-        string oskLabel="OSK";
-        Button oskButton=Btn(oskLabel,delegate{
+        Button oskButton=Btn("OSK",delegate{
             // Release first so no held button survives the keyboard toggle.
             Release(); nativePointerRing.Restore(); try{ToggleOsk();}catch(Exception e){MessageBox.Show(this,"Could not show or hide Windows On-Screen Keyboard.\n"+e.Message,"On-Screen Keyboard",MessageBoxButtons.OK,MessageBoxIcon.Information);} Reset();
         });
@@ -286,8 +285,7 @@ class DwellClicker : Form {
         foreach (Control root in new Control[]{this,settings,gameSettings}) if (root!=null) ApplyThemeTo(root);
         positions.LightTheme=lightTheme;
         foreach (Button button in new Button[]{darkThemeButton,lightThemeButton}) if (button!=null) {
-            // Reference comparison, because both buttons share the Button type.
-            bool selected=(object)button==(object)lightThemeButton ? lightTheme : !lightTheme;
+            bool selected=button==lightThemeButton ? lightTheme : !lightTheme;
             button.FlatAppearance.BorderSize=selected?2:1;
             button.FlatAppearance.BorderColor=selected?Color.FromArgb(25,160,70):Color.FromArgb(120,120,120);
             button.AccessibleDescription=selected?"Selected appearance":"Select appearance";
@@ -301,7 +299,7 @@ class DwellClicker : Form {
         control.ForeColor=lightTheme?Color.FromArgb(24,24,24):Color.White;
         control.BackColor=(control is Button || control is NumericUpDown)?(lightTheme?Color.FromArgb(232,232,232):Color.FromArgb(43,43,43)):(lightTheme?Color.FromArgb(248,248,248):Color.FromArgb(18,18,18));
         // The target preview stays dark in both themes so every circle colour shows.
-        if ((object)control==(object)targetPreview) control.BackColor=Color.FromArgb(32,32,32);
+        if (control==targetPreview) control.BackColor=Color.FromArgb(32,32,32);
         var icon=control as IconButton; if (icon!=null) icon.LightTheme=lightTheme;
         foreach (Control child in control.Controls) ApplyThemeTo(child);
         control.Invalidate();
@@ -537,7 +535,7 @@ class DwellClicker : Form {
         public void ShowAbove(Form owner) {
             // Ownership keeps the ring above the toolbar's own z-order. Reassigning only on change
             // avoids re-parenting every tick.
-            if((object)Owner!=(object)owner) Owner=owner;
+            if(Owner!=owner) Owner=owner;
             if(!Visible) base.Show();
             PinAboveTarget();
         }
@@ -564,7 +562,7 @@ class DwellClicker : Form {
                 ring.ShowAbove(owner);
                 IntPtr ownerAfterShow=GetForegroundWindow();
                 Application.DoEvents();
-                if(ring.Enabled || (object)ring.Owner!=(object)owner) throw new InvalidOperationException("Pointer overlay must remain disabled and owned while shown.");
+                if(ring.Enabled || ring.Owner!=owner) throw new InvalidOperationException("Pointer overlay must remain disabled and owned while shown.");
                 Point hotspotPoint=ring.pointerHotspot; Point localArrow=new Point(ring.Left+hotspotPoint.X+3,ring.Top+hotspotPoint.Y+6);
                 // The pixel just inside the arrow must hit-test to some other window. Otherwise
                 // the overlay would swallow game clicks.
@@ -599,7 +597,7 @@ class DwellClicker : Form {
             Rectangle r=circleFrame.IsEmpty ? new Rectangle(6,6,Width-12,Height-12) : circleFrame;
             if(drawPointer){
                 float x=pointerHotspot.X,y=pointerHotspot.Y;
-                using(System.Drawing.Drawing2D.GraphicsPath arrow=new System.Drawing.Drawing2D.GraphicsPath()){
+                using(GraphicsPath arrow=new GraphicsPath()){
                     arrow.AddPolygon(new[]{new PointF(x,y),new PointF(x,y+20),new PointF(x+5,y+15),new PointF(x+10,y+24),new PointF(x+14,y+22),new PointF(x+10,y+14),new PointF(x+19,y+14)});
                     using(Pen outline=new Pen(Color.Black,3f))e.Graphics.DrawPath(outline,arrow);
                     e.Graphics.FillPath(Brushes.White,arrow);

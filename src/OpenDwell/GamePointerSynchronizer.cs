@@ -18,7 +18,7 @@ sealed class GamePointerSynchronizer
  {
   // Syncs only when foreground and pointer share a nonzero root, and never over our own surfaces,
   // the on-screen keyboard, a held physical button or a running pulse.
-  return enabled && knownGame!=false && foregroundRoot!=IntPtr.Zero && foregroundRoot==pointerRoot &&
+  return enabled && knownGame && foregroundRoot!=IntPtr.Zero && foregroundRoot==pointerRoot &&
    !own && !osk && !physicalHeld && !pulseRunning;
  }
  /// <summary>Windows normalized-absolute 0..65535 coordinate for a pixel.</summary>
