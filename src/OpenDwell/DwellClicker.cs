@@ -189,8 +189,8 @@ class DwellClicker : Form {
     static string OwnControlName(Control control) { if (control==null) return "none"; if (control is ButtonBase) return control.Text.Replace("\r"," ").Replace("\n"," "); return control.GetType().Name; }
     void TraceMouseInput(uint flags, bool accepted, bool legacyInput) {
         if (!DiagnosticsEnabled || clock.ElapsedMilliseconds>DiagnosticDuration) return;
-        // 0xE001 is the synchronized move. Its entries are throttled to one per 250 ms.
-        if (flags==0xE001) { long now=clock.ElapsedMilliseconds; if (now<nextMoveDiagnostic) return; nextMoveDiagnostic=now+250; }
+        // The synchronized move's entries are throttled to one per 250 ms.
+        if (flags==GamePointerSynchronizer.MoveInputFlags) { long now=clock.ElapsedMilliseconds; if (now<nextMoveDiagnostic) return; nextMoveDiagnostic=now+250; }
         try { OpenDwellRuntime.AppendAllText(OpenDwellRuntime.DiagnosticsLogPath,DateTime.UtcNow.ToString("o")+" mouseFlags="+flags+" accepted="+accepted+" legacy="+legacyInput+"\r\n"); } catch {}
         nextDiagnostic=0;
     }
@@ -931,12 +931,11 @@ class DwellClicker : Form {
         bool foreignButton=ForeignButtonHeld((GetAsyncKeyState(1)<0),(GetAsyncKeyState(2)<0),pulse.HoldingLeft,pulse.HoldingRight);
         bool wanted=GamePointerSynchronizer.ShouldSync(enabled && syncGame.Checked,IsSystemMouseGame(pointerRoot),GetAncestor(GetForegroundWindow(),2),pointerRoot,own,osk,foreignButton,pulse.Running);
         gamePointerSync.TrySync(wanted,pointer,SystemInformation.VirtualScreen,pointerRoot,now,delegate(int x,int y){
-            // Flags are absolute (0x8000), virtual desktop (0x4000), no coalescing (0x2000) and
-            // move (0x0001). The extra value is the tag that ObserveRaw filters out, so the two
-            // must stay identical.
-            var input=new INPUT{type=0,mi=new MOUSEINPUT{x=x,y=y,flags=0x8000|0x4000|0x2000|0x0001,extra=new UIntPtr(0x4F444D53)}};
+            // The extra value is the tag that ObserveRaw filters out, so the two must stay
+            // identical.
+            var input=new INPUT{type=0,mi=new MOUSEINPUT{x=x,y=y,flags=GamePointerSynchronizer.MoveInputFlags,extra=new UIntPtr(0x4F444D53)}};
             bool sent=SendInput(1,new[]{input},Marshal.SizeOf(typeof(INPUT)))==1;
-            gameSyncBlocked=!sent; TraceMouseInput(0xE001,sent,false); return sent;
+            gameSyncBlocked=!sent; TraceMouseInput(GamePointerSynchronizer.MoveInputFlags,sent,false); return sent;
         });
     }
     bool SendVia(uint flags,bool legacyInput) {

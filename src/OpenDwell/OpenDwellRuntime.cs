@@ -248,7 +248,7 @@ internal static class ClickSound {
                 for (int i = 0; i < sampleCount; i++) {
                     // Deterministic xorshift noise keeps the package reproducible.
                     seed ^= seed << 13; seed ^= seed >> 17; seed ^= seed << 5;
-                    double time = i / 22050.0;
+                    double time = i / (double)SampleRate;
                     // Gentle attack and release avoids a hard, speaker-breaking edge.
                     double attack = Math.Min(1.0, i / 12.0);
                     double release = Math.Min(1.0, (sampleCount - 1 - i) / 20.0);
