@@ -170,7 +170,7 @@ public static class OpenDwellRuntime {
     public static void SelfTest() {
         // This is a fixed rooted sample, so the resolver tests do not depend on the current
         // machine or package.
-        const string source = "C:" + "\\" + "Users" + "\\" + "StoreTest" + "\\" + "AppData" + "\\" + "Local";
+        const string source = @"C:\Users\StoreTest\AppData\Local";
         const string family = "Example.OpenDwell_123456789abcd";
         Require(ResolveStoreDirectory(source, family) ==
             Path.Combine(source, "Packages", family, "LocalState", "OpenDwell"),
